@@ -31,8 +31,7 @@ namespace FastRGS
         public RGSACElement(String nomProvElement, String url, String x509b64)
         {
             this.name = nomProvElement;
-            this.certificat = new X509Certificate2 ();
-            this.certificat.Import(Convert.FromBase64String(x509b64));
+            this.certificat = new X509Certificate2(Convert.FromBase64String(x509b64)); // Mono refuse Import sur un X509Certificate2 existant
             this.dn = this.certificat.Subject;
 
             if (url.Equals(this.sign3))

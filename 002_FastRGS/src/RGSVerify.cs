@@ -147,7 +147,7 @@ namespace FastRGS
         {
             X509Store store = new X509Store(StoreName.CertificateAuthority);
             store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection cf = store.Certificates;
+            X509Certificate2Collection cf = new X509Certificate2Collection(store.Certificates); // Mono vide store.Certificates à la fermeture du magasin
             store.Close();
 
             X509Certificate2Enumerator litcertif = cf.GetEnumerator();

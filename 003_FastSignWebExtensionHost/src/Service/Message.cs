@@ -16,6 +16,7 @@ using static System.BitConverter;
 using static System.Console;
 using static System.Reflection.Assembly;
 using static System.Text.Encoding;
+using Convert = System.Convert;
 
 
 
@@ -94,7 +95,7 @@ namespace FastSignWebExtensionHost.Service
                                     if (string.IsNullOrEmpty((string)data["hashData"]))
                                     {
 
-                                        oXmlIn = Signature.InitDOMDocument60(data["domDocument60"].ToObject<DOMDocument60DTO>());
+                                        oXmlIn = string.IsNullOrEmpty(fastActiveX.PESGZIP) ? Signature.InitDOMDocument60(data["domDocument60"].ToObject<DOMDocument60DTO>()) : Signature.InitDOMDocument60(fastActiveX.PESGZIP);
                                         returnValue = oSig.signerPES(ref oXmlIn);
                                     }
                                     else
@@ -376,7 +377,7 @@ namespace FastSignWebExtensionHost.Service
         }
         public static DOMDocument60 InitDOMDocument60(DOMDocument60DTO dto)
         {
-            DOMDocument60 oRetour = (DOMDocument60)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("88D96A05-F192-11D4-A65F-0040963251E5")));
+            DOMDocument60 oRetour = new DOMDocument60();
             oRetour.preserveWhiteSpace = dto.PreserveWhiteSpace;
             oRetour.async = dto.Async;
             if (!string.IsNullOrEmpty(dto.LoadXML))
@@ -389,7 +390,7 @@ namespace FastSignWebExtensionHost.Service
         public static DOMDocument60 InitDOMDocument60(string gzip)
         {
           
-            DOMDocument60 oRetour = (DOMDocument60)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("88D96A05-F192-11D4-A65F-0040963251E5")));
+            DOMDocument60 oRetour = new DOMDocument60();
             oRetour.preserveWhiteSpace = true;
             oRetour.async = false;
             if (!string.IsNullOrEmpty(gzip))
