@@ -340,7 +340,7 @@ namespace FastActiveX
             xml.LoadXml(element.OuterXml);
             XmlDsigExcC14NTransform c14n = new XmlDsigExcC14NTransform();
             c14n.LoadInput(xml);
-            return c14n.GetDigestedOutput(sha1(DigestAlgorithmChoice) ? (HashAlgorithm)SHA1.Create() : SHA256.Create());
+            return c14n.GetDigestedOutput(hachage());
         }
 
         private Reference creerReference(string uri)
@@ -383,7 +383,7 @@ namespace FastActiveX
 
             XmlElement certificat = ajouter(ajouter(proprietes, "SigningCertificate"), "Cert");
             ajouterEmpreinte(ajouter(certificat, "CertDigest"), DigestAlgorithmChoice,
-                Convert.ToBase64String((sha1(DigestAlgorithmChoice) ? (HashAlgorithm)SHA1.Create() : SHA256.Create()).ComputeHash(cert.RawData)));
+                Convert.ToBase64String(hachage().ComputeHash(cert.RawData)));
             XmlElement issuerSerial = ajouter(certificat, "IssuerSerial");
             ajouter(issuerSerial, "X509IssuerName", cert.Issuer, SignedXml.XmlDsigNamespaceUrl);
             ajouter(issuerSerial, "X509SerialNumber", BigInteger.Parse("0" + cert.SerialNumber, NumberStyles.HexNumber).ToString(), SignedXml.XmlDsigNamespaceUrl);
@@ -442,6 +442,11 @@ namespace FastActiveX
         private static string methodeEmpreinte(string algorithme)
         {
             return sha1(algorithme) ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url;
+        }
+
+        private HashAlgorithm hachage()
+        {
+            return sha1(DigestAlgorithmChoice) ? (HashAlgorithm)SHA1.Create() : SHA256.Create();
         }
 
         private string methodeSignature()
