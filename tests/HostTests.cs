@@ -26,7 +26,7 @@ namespace Tests
         {
             JObject options = JObject.FromObject(new
             {
-                PublicKeyB64Auth = Host.B64("jean-auth"), ClaimedRole = "Ordonnateur", City = "Lyon", PostalCode = "69001",
+                PublicKeyB64Auth = Host.B64("jean-auth"), ClaimedRole = "Ordonnateur", City = "Besançon", PostalCode = "69001",
                 Oid = "1.2.250.1.131.1.5.18.21.1.4", Description = "Politique de signature", PolicyHashAlgorithm = "sha256",
                 PolicyHashValue = "Jkd8BgZ1WZfGP1Nd4S4AG9RUuVZjcB3NZyMYq8QpH2g=", Spuri = "https://example.org/politique"
             });
@@ -90,7 +90,7 @@ namespace Tests
                 props.SelectSingleNode("xad:SigningCertificate/xad:Cert/xad:CertDigest/ds:DigestValue", ns).InnerText);
             string policy = "xad:SignaturePolicyIdentifier/xad:SignaturePolicyId/";
             Assert.Equal(new[] { "1.2.250.1.131.1.5.18.21.1.4", "Politique de signature", SignedXml.XmlDsigSHA256Url,
-                    "Jkd8BgZ1WZfGP1Nd4S4AG9RUuVZjcB3NZyMYq8QpH2g=", "https://example.org/politique", "Lyon", "69001", "Ordonnateur" },
+                    "Jkd8BgZ1WZfGP1Nd4S4AG9RUuVZjcB3NZyMYq8QpH2g=", "https://example.org/politique", "Besançon", "69001", "Ordonnateur" },
                 new[] { policy + "xad:SigPolicyId/xad:Identifier", policy + "xad:SigPolicyId/xad:Description",
                     policy + "xad:SigPolicyHash/ds:DigestMethod/@Algorithm", policy + "xad:SigPolicyHash/ds:DigestValue",
                     policy + "xad:SigPolicyQualifiers/xad:SigPolicyQualifier/xad:SPURI", "xad:SignatureProductionPlace/xad:City",
@@ -102,7 +102,7 @@ namespace Tests
         public void VersionNamesTheThreeVersions()
         {
             JObject reply = Host.Send(new JObject { ["action"] = "FAST_version", ["webExtensionVersion"] = "1.2.3", ["tabID"] = "7" })[0];
-            Assert.Equal("FAST_getVersion", reply["Type"]);
+            Assert.Equal("FAST_getVersion", (string)reply["Type"]);
             string message = (string)reply["Message"];
             Assert.StartsWith("FastActiveX.dll version : " + FileVersionInfo.GetVersionInfo(typeof(Utils).Assembly.Location).FileVersion, message);
             Assert.EndsWith("Web extension version : 1.2.3", message);
@@ -112,7 +112,7 @@ namespace Tests
         public void SignPesSignsEachBordereau()
         {
             JObject reply = Host.Send(SignPes(new { InitListID = "B1;B2", SIGNATURE_UNITAIRE = "true" }, Pes))[0];
-            Assert.Equal("0x0", reply["Message"]["RetourCODE"]);
+            Assert.Equal("0x0", (string)reply["Message"]["RetourCODE"]);
             XmlDocument doc = Load((string)reply["Message"]["Result"]);
             foreach (string id in new[] { "B1", "B2" })
                 AssertVerifies(doc, (XmlElement)doc.SelectSingleNode("//Bordereau[@Id='" + id + "']/ds:Signature", Ns(doc)));
@@ -187,7 +187,8 @@ namespace Tests
         {
             var replies = Host.Send(Message("FAST_signCertificate", new { }),
                 Message("FAST_signPKCS7", new { PublicKeyB64Auth = "", CertAccepted = Host.B64("jean-sign"), PdfHashB64ToSign = "AAEC" }, new { domDocument60 = new { } }));
-            Assert.Equal(Host.B64("jean-sign"), replies[0]["Message"]);
+            Assert.Equal(Host.B64("jean-sign"), (string)replies[0]["Message"]);
+            Assert.Equal("7", (string)replies[0]["TabID"]);
             SignedCms cms = new SignedCms();
             cms.Decode(Convert.FromBase64String((string)replies[1]["Message"]["Result"]));
             Assert.Equal(SigningCert, cms.SignerInfos[0].Certificate);
@@ -204,7 +205,7 @@ namespace Tests
             Assert.Equal(new[] { "0x2", "0x3", "0x1" }, replies.Take(3).Select(reply => (string)reply["Message"]["RetourCODE"]));
             Assert.All(replies.Take(3), reply => Assert.Null((string)reply["Message"]["Result"]));
             Assert.All(replies.Take(3), reply => Assert.NotEmpty((string)reply["Message"]["RetourComment"]));
-            Assert.Equal("FAST_getVersion", replies[3]["Type"]);
+            Assert.Equal("FAST_getVersion", (string)replies[3]["Type"]);
         }
     }
 }

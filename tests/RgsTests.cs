@@ -17,27 +17,27 @@ namespace Tests
         {
             return "<tsl:TSPService><tsl:ServiceInformation><tsl:ServiceName><tsl:Name>" + name + "</tsl:Name></tsl:ServiceName>"
                 + "<tsl:ServiceDigitalIdentity><tsl:DigitalId><tsl:X509Certificate>" + Host.B64(cert) + "</tsl:X509Certificate></tsl:DigitalId></tsl:ServiceDigitalIdentity>"
-                + "<tsl:ServiceStatus>granted</tsl:ServiceStatus><tsl:SchemeServiceDefinitionURI><tsl:URI>" + Rules + rule + "</tsl:URI></tsl:SchemeServiceDefinitionURI>"
+                + "<tsl:ServiceStatus>granted</tsl:ServiceStatus>" + (rule == null ? "" : "<tsl:SchemeServiceDefinitionURI><tsl:URI>" + Rules + rule + "</tsl:URI></tsl:SchemeServiceDefinitionURI>")
                 + "</tsl:ServiceInformation></tsl:TSPService>";
         }
 
         static string Provider(string name, params string[] services)
         {
-            return "<tsl:TrustServiceProvider><tsl:TSPInformation><tsl:TSPName><tsl:Name>" + name + "</tsl:Name></tsl:TSPName></tsl:TSPInformation>"
+            return "<tsl:TrustServiceProvider Id=\"" + name.Replace(" ", "") + "\"><tsl:TSPInformation><tsl:TSPName><tsl:Name>" + name + "</tsl:Name></tsl:TSPName></tsl:TSPInformation>"
                 + "<tsl:TSPServices>" + string.Concat(services) + "</tsl:TSPServices></tsl:TrustServiceProvider>";
         }
 
-        static XmlDocument List(bool signed)
+        static XmlDocument List(bool signed, string uri = "")
         {
             XmlDocument list = new XmlDocument { PreserveWhitespace = true };
             list.LoadXml("<tsl:TrustServiceStatusList xmlns:tsl=\"http://uri.etsi.org/02231/v2#\"><tsl:TrustServiceProviderList>"
                 + Provider("Prestataire A", Service("AC Signature", "jean-sign", "Signature-3-Stars"), Service("AC Authentification", "jean-auth", "Authentication-3-Stars"))
-                + Provider("Prestataire B", Service("AC Mixte", "paul-sign", "Authentication-Signature-2-Stars"))
+                + Provider("Prestataire B", Service("AC Mixte", "paul-sign", "Authentication-Signature-2-Stars"), Service("AC Sans règle", "paul-auth", null))
                 + "</tsl:TrustServiceProviderList></tsl:TrustServiceStatusList>");
             if (signed)
             {
                 SignedXml signedXml = new SignedXml(list) { SigningKey = new X509Certificate2(Host.CertPath("ca").Replace(".cer", ".pfx"), "test").PrivateKey };
-                Reference reference = new Reference("");
+                Reference reference = new Reference(uri);
                 reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 signedXml.AddReference(reference);
                 signedXml.ComputeSignature();
@@ -60,13 +60,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ListIsRefusedWhenTamperedUnsignedOrFromAnUnknownAuthority()
+        public void ListIsRefusedWhenTamperedUnsignedPartlySignedOrFromAnUnknownAuthority()
         {
-            XmlDocument tampered = List(true), unsigned = List(false), known = List(true);
+            XmlDocument tampered = List(true), unsigned = List(false), known = List(true), partial = List(true, "#PrestataireA");
             tampered.GetElementsByTagName("tsl:Name")[0].InnerText = "Prestataire Z";
             Assert.False(new RGSVerify().initRGS(CaDn, ref tampered));
             Assert.False(new RGSVerify().initRGS(CaDn, ref unsigned));
             Assert.False(new RGSVerify().initRGS("CN=Autorité inconnue", ref known));
+            Assert.False(new RGSVerify().initRGS(CaDn, ref partial));
         }
     }
 }

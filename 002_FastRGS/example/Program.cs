@@ -40,7 +40,7 @@ namespace FastRGS.Example
         static string decrire(RGSACElement element)
         {
             return element.getElementName() + " | " + element.getElementDn() + " | " + element.getElementNbreEtoiles() + " étoile(s) | "
-                + string.Join(", ", element.getElementHabilitations().Where(role => role != ""));
+                + string.Join(", ", element.getElementHabilitations().Where(role => !string.IsNullOrEmpty(role)));
         }
     }
 }

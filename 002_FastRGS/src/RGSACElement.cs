@@ -124,7 +124,7 @@ namespace FastRGS
 
         public int getNbreHabilitations()
         {
-            return this.habilitations.Length;
+            return Array.FindAll(this.habilitations, habilitation => !string.IsNullOrEmpty(habilitation)).Length;
         }
 
         public X509Certificate2 getElementCertificate()

@@ -24,7 +24,7 @@ namespace FastRGS
 
         public List<RGSACElement> getAllACRGSElements()
         {
-            this.rgsListElement.Clear();
+            this.rgsListElement = new List<RGSACElement>();
             foreach(RGSACProvider provider in this.rgsListProvider)
             {
                 this.rgsListElement.AddRange(provider.getAllRGSACElements());
@@ -41,7 +41,7 @@ namespace FastRGS
 
         public List<RGSACElement> getRGSACSignElements()
         {
-            this.rgsListElement.Clear();
+            this.rgsListElement = new List<RGSACElement>();
             foreach (RGSACProvider provider in this.rgsListProvider)
             {
                 if (provider.getRGSACSignElements() != null)

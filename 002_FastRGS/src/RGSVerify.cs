@@ -135,7 +135,9 @@ namespace FastRGS
             {
                 SignedXml signedXml = new SignedXml(xmldoc);
                 signedXml.LoadXml((XmlElement)nodeListSignature[0]);
-                return signedXml.CheckSignature(this.certAC, true);
+                string idListe = xmldoc.DocumentElement.GetAttribute("Id");
+                return signedXml.CheckSignature(this.certAC, true) && signedXml.SignedInfo.References.Cast<Reference>()
+                    .Any(reference => reference.Uri == "" || reference.Uri == "#" + idListe);
             }
             catch (CryptographicException)
             {
@@ -198,11 +200,11 @@ namespace FastRGS
                         XmlNode nodeNom = nodeinfo.SelectSingleNode("tsl:ServiceName", nsmgr);
                         XmlNode nodeNomCertif = nodeinfo.SelectSingleNode("tsl:ServiceDigitalIdentity", nsmgr).SelectSingleNode("tsl:DigitalId", nsmgr).SelectSingleNode("tsl:X509Certificate", nsmgr);
                         XmlNode nodeStatus = nodeinfo.SelectSingleNode("tsl:ServiceStatus", nsmgr);
-                        XmlNode nodeURL = nodeinfo.SelectSingleNode("tsl:SchemeServiceDefinitionURI", nsmgr).SelectSingleNode("tsl:URI", nsmgr);
+                        XmlNode nodeURL = nodeinfo.SelectSingleNode("tsl:SchemeServiceDefinitionURI/tsl:URI", nsmgr);
 
 
                         //on recupere le noeud courant pour les Ac
-                        elem = new RGSACElement(nodeNom.FirstChild.InnerText, nodeURL.InnerText, nodeNomCertif.FirstChild.InnerText);
+                        elem = new RGSACElement(nodeNom.FirstChild.InnerText, nodeURL == null ? "" : nodeURL.InnerText, nodeNomCertif.FirstChild.InnerText);
                         provider.addRGSElement(elem);
                     }
                     this.obj.addRGSACProvider(provider);

@@ -444,9 +444,11 @@ namespace FastActiveX
         public static void ecrireXmlSurDisque(XmlDocument xmlDoc, string path)
         {
             // Create a StreamWriter set to UTF-8 to open the file.
-            StreamWriter outfile = new StreamWriter(path, true, Encoding.UTF8);
-            // Save the message to disk.
-            xmlDoc.Save(outfile);
+            using (StreamWriter outfile = new StreamWriter(path, false, Encoding.UTF8))
+            {
+                // Save the message to disk.
+                xmlDoc.Save(outfile);
+            }
         }
 
         public static void ecrireXMLElement(XmlElement element, string path)

@@ -33,10 +33,11 @@ namespace FastActiveX
                 {
                     foreach (XmlNode node in dataObject.Data)
                     {
-                        XmlNode selectedNodeXades = node.SelectSingleNode("//xad:SignedProperties[@Id='" + idValue + "']", nsmgr);
-
-                        if (selectedNodeXades != null)
-                            return (XmlElement)selectedNodeXades;
+                        foreach (XmlElement selectedNodeXades in node.SelectNodes("//xad:SignedProperties", nsmgr))
+                        {
+                            if (selectedNodeXades.GetAttribute("Id") == idValue)
+                                return selectedNodeXades;
+                        }
                     }
                 }
             }

@@ -240,10 +240,15 @@ namespace FastSignWebExtensionHost.Service
                                     result = new SendMessageDTO()
                                     {
                                         Type = "FAST_getSignCertificate",
-                                        Message = oSig.PublicKeyB64UsedToSign
+                                        Message = oSig.PublicKeyB64UsedToSign,
+                                        TabID = tabID,
+                                        WindowID = WindowID
                                     };
                                 }
-                                catch (Exception) {}
+                                catch (Exception e)
+                                {
+                                    logVerbose(e.ToString());
+                                }
                                 return JsonConvert.SerializeObject
                                 (
                                     result
@@ -278,6 +283,8 @@ namespace FastSignWebExtensionHost.Service
 
             StringBuilder input = new StringBuilder();
             byte[] buffer = new byte[4096];
+            char[] chars = new char[buffer.Length];
+            Decoder decoder = UTF8.GetDecoder();
             int remaining = length;
             while (remaining > 0)
             {
@@ -286,10 +293,7 @@ namespace FastSignWebExtensionHost.Service
                 {
                     break;
                 }
-                for (int i = 0; i < cnt; i++)
-                {
-                    input.Append((char)buffer[i]);
-                }
+                input.Append(chars, 0, decoder.GetChars(buffer, 0, cnt, chars, 0));
                 remaining -= cnt;
             }
             JObject result = JsonConvert.DeserializeObject<JObject>(input.ToString());
