@@ -72,13 +72,13 @@ namespace FastActiveX
 
             RSACryptoServiceProvider key = (RSACryptoServiceProvider)asmcle;
 
-            var sha1CspDsaCert = new CspParameters()
+            var aesCspParams = new CspParameters()
             {
-                ProviderType = (int)24, // PROV_RSA_AES, which supports SHA-256 and above
+                ProviderType = 24, // PROV_RSA_AES, which supports SHA-256 and above
                 KeyContainerName = key.CspKeyContainerInfo.KeyContainerName
             };
 
-            RSACryptoServiceProvider c = new RSACryptoServiceProvider(sha1CspDsaCert);
+            RSACryptoServiceProvider c = new RSACryptoServiceProvider(aesCspParams);
 
 
             return c.SignHash(digest, hashAlgorithm);
@@ -106,8 +106,7 @@ namespace FastActiveX
 
         public static byte[] ecdsaSign(Stream digest, AsymmetricAlgorithm asmcle, int hashAlgorithm)
         {
-            ECDsaCng ecdsaKey = new ECDsaCng();
-            ecdsaKey = (ECDsaCng)asmcle;
+            ECDsaCng ecdsaKey = (ECDsaCng)asmcle;
             switch (hashAlgorithm)
             {
                 case 1:
@@ -287,9 +286,6 @@ namespace FastActiveX
             bool resultat = false;
             foreach (X509Extension ext in cert.Extensions)
             {
-                AsnEncodedData asndata = new AsnEncodedData(ext.Oid, ext.RawData);
-                string str_asn1 = asndata.Format(true);
-
                 if ("1.3.6.1.5.5.7.1.3" == ext.Oid.Value)
                 {
                     resultat = true;
