@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
-using static System.Environment;
 using System.Runtime.CompilerServices;
 
 
@@ -36,7 +35,6 @@ namespace FastSignWebExtensionHost
             Trace.AutoFlush = false;
 
            logVerbose("starting FastSignerHost");
-            var version = OSVersion.Version;
             try
             {
                 JObject data = Service.Message.Read();
