@@ -24,7 +24,7 @@ namespace FastRGS
 
         #endregion
 
-        #region GetterSetter !empschante
+        #region GetterSetter
         public RGSObject getObject()
         {
             return this.obj;
