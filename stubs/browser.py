@@ -10,7 +10,7 @@ import struct
 import subprocess
 import sys
 
-HOST = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "003_FastSignWebExtensionHost",
+HOST = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "FastSignWebExtensionHost",
                     "src", "bin", "Debug", "net48", "FastSignWebExtensionHost.exe")
 BOM = b"\xef\xbb\xbf"
 
